@@ -927,7 +927,7 @@ namespace GSuiteAPI
                     if (importRule != null)
                     {
                         ServiceCensusCore.GoogleDeviceActionExecuter dispatcher = new ServiceCensusCore.GoogleDeviceActionExecuter(this, _session);
-                        dispatcher.ExecutePendingActions(controller, importRule, proj);
+                        finalResult = dispatcher.ExecutePendingActions(controller, importRule, proj).Result.Result;
                     }
                 }
 

@@ -24,6 +24,11 @@ namespace VNDBUtils
             get { return Column.ColumnName; }
         }
 
+        public int ID
+        {
+            get { return Convert.ToInt32(Column.ExtendedProperties[ID_PROPERTY]); }
+        }
+
         public string Caption
         {
             get { return Column.Caption; }

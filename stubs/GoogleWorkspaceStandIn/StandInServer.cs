@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -87,11 +88,14 @@ namespace GoogleWorkspaceStandIn
                         answer = Answer(context);
                     }
                 }
-                catch (GoogleError error)
+                catch (Exception exc)
                 {
+                    GoogleError error = exc as GoogleError ?? new GoogleError(400, exc.Message, "invalid");
                     status = error.Status;
                     answer = error.Body;
                 }
+
+                context.Response.KeepAlive = false;
 
                 if (answer != null)
                 {
@@ -110,7 +114,8 @@ namespace GoogleWorkspaceStandIn
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
             NameValueCollection query = request.QueryString;
-            string body = new StreamReader(request.InputStream).ReadToEnd();
+            Stream input = request.Headers["Content-Encoding"] == "gzip" ? new GZipStream(request.InputStream, CompressionMode.Decompress) : request.InputStream;
+            string body = new StreamReader(input).ReadToEnd();
 
             if (path == "/o/oauth2/auth")
             {
