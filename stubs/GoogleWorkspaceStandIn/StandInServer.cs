@@ -12,7 +12,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web;
 using Newtonsoft.Json.Linq;
 
 namespace GoogleWorkspaceStandIn
@@ -128,7 +127,7 @@ namespace GoogleWorkspaceStandIn
 
             if (path == "/token")
             {
-                return Token(HttpUtility.ParseQueryString(body));
+                return Token(ParseForm(body));
             }
 
             string auth = request.Headers["Authorization"] ?? "";
@@ -144,6 +143,22 @@ namespace GoogleWorkspaceStandIn
             }
 
             return Directory(request.HttpMethod, Uri.UnescapeDataString(path.Substring(DirectoryPath.Length)), query, body);
+        }
+
+        /// <summary>
+        /// The fields of a URL-encoded form or query string.
+        /// </summary>
+        public static NameValueCollection ParseForm(string form)
+        {
+            NameValueCollection fields = new NameValueCollection();
+
+            foreach (string field in form.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] parts = field.Replace('+', ' ').Split(new[] { '=' }, 2);
+                fields[Uri.UnescapeDataString(parts[0])] = parts.Length == 2 ? Uri.UnescapeDataString(parts[1]) : "";
+            }
+
+            return fields;
         }
 
         private void CheckClient(string clientId, string secret)
