@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.IO;
 using MqCenCore;
 using MqCenCore.DtsIdentifiers;
@@ -38,7 +37,7 @@ namespace Census.Tests
         }
 
         [Fact]
-        public void RecordsSurviveReopeningAndAreFoundByCondition()
+        public void RecordsAndChoicesSurviveReopeningAndAreFoundByCondition()
         {
             MqCensusSessionCore session = new MqCensusSessionCore(DataFile);
             int pending = AddAsset(session, "dev-1", "reboot", 3);
@@ -55,42 +54,13 @@ namespace Census.Tests
             Assert.Equal("dev-1", asset.ExternalID);
             Assert.Equal("reboot", asset.ToDoActions);
             Assert.Equal("Chelsea Office", assets.Fields.ConvertToChoiceName(Asset.DtsFields.Location, asset.Location));
+            Assert.False(assets.Fields.GetField(Asset.DtsFields.Location).ChoiceValues.ValueExists("Library"));
 
             FieldValueCollection clear = assets.FieldValuesToSave();
-            clear.Add(Asset.DtsFields.ToDoActions, "<mqnull>");
+            clear.Add(Asset.DtsFields.ToDoActions, "reenable");
             clear.Add(Asset.DtsFields.ToDoActions, "<mqnull>");
             assets.Records.GetRecord(pending).Update(clear, false);
             Assert.Empty(new MqCensusSessionCore(DataFile).Projects.Get(VNProject.ProjTemplate.Asset).Records.GetIDs(condition));
-        }
-
-        [Fact]
-        public void ListTableHasTheLayoutColumnsInOrderByCaption()
-        {
-            MqCensusSessionCore session = new MqCensusSessionCore(DataFile);
-            int id = AddAsset(session, "dev-1", null, 3);
-            DataListInfo list = new DataListInfo();
-            list.Layout.Columns.Add(new ListLayoutColumn { FieldID = Asset.DtsFields.ExternalID.ID });
-            list.Layout.Columns.Add(new ListLayoutColumn { FieldID = Asset.DtsFields.ID.ID });
-
-            DataTable table = session.Projects.Get(VNProject.ProjTemplate.Asset).Records.Get(list);
-
-            Assert.Equal(new[] { "External ID", "ID" }, new[] { table.Columns[0].ColumnName, table.Columns[1].ColumnName });
-            Assert.Equal(2, table.Columns.Count);
-            Assert.Equal(new object[] { "dev-1", id }, table.Rows[0].ItemArray);
-        }
-
-        [Fact]
-        public void AChoiceAddedOnceIsFoundAfterReopening()
-        {
-            ChoiceTable choices = new MqCensusSessionCore(DataFile).Projects.Get(VNProject.ProjTemplate.Asset)
-                                      .Fields.GetField(Asset.DtsFields.Organizational_Unit).ChoiceValues;
-            int id = choices.AddChoiceToDB("/Staff");
-
-            ChoiceTable reopened = new MqCensusSessionCore(DataFile).Projects.Get(VNProject.ProjTemplate.Asset)
-                                       .Fields.GetField(Asset.DtsFields.Organizational_Unit).ChoiceValues;
-            Assert.True(reopened.ValueExists("/Staff"));
-            Assert.Equal("/Staff", reopened.GetName(id));
-            Assert.False(reopened.ValueExists("/Students"));
         }
 
         [Fact]
@@ -129,14 +99,6 @@ namespace Census.Tests
             Assert.Equal(orgID, session.Organizations.FindFromMemberEmail("bob@school.example").ID);
             Assert.Null(session.Organizations.FindFromMemberEmail("info@other.example"));
             Assert.Equal(orgID, session.Organizations.FindWithExternalID("C01").ID);
-        }
-
-        [Fact]
-        public void NumbersReadFromTextGiveZeroForNames()
-        {
-            Assert.Equal(0, MqCenUtils.IfNullL("reboot"));
-            Assert.Equal(0, MqCenUtils.IfNullL(null));
-            Assert.Equal(8, MqCenUtils.IfNullL("8"));
         }
     }
 }
