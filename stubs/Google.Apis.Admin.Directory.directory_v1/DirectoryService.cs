@@ -86,6 +86,36 @@ namespace Google.Apis.Admin.Directory.directory_v1
         }
     }
 
+    /// <summary>
+    /// A call on a path under one customer.
+    /// </summary>
+    public abstract class CustomerRequest<TResponse> : DirectoryBaseServiceRequest<TResponse>
+    {
+        protected CustomerRequest(IClientService service, string httpMethod, string restPath, object body, string customerId)
+            : base(service, httpMethod, restPath, body)
+        {
+            CustomerId = customerId;
+        }
+
+        [RequestParameter("customerId", RequestParameterType.Path)]
+        public string CustomerId { get; private set; }
+    }
+
+    /// <summary>
+    /// A call on one Chrome OS device of a customer.
+    /// </summary>
+    public abstract class DeviceRequest<TResponse> : CustomerRequest<TResponse>
+    {
+        protected DeviceRequest(IClientService service, string httpMethod, string method, object body, string customerId, string deviceId)
+            : base(service, httpMethod, "customer/{customerId}/devices/chromeos/{deviceId}" + method, body, customerId)
+        {
+            DeviceId = deviceId;
+        }
+
+        [RequestParameter("deviceId", RequestParameterType.Path)]
+        public string DeviceId { get; private set; }
+    }
+
     public class ChromeosdevicesResource
     {
         private readonly IClientService _service;
@@ -103,15 +133,11 @@ namespace Google.Apis.Admin.Directory.directory_v1
 
         public MoveDevicesToOuRequest MoveDevicesToOu(ChromeOsMoveDevicesToOu body, string customerId, string orgUnitPath) => new MoveDevicesToOuRequest(_service, body, customerId, orgUnitPath);
 
-        public class ListRequest : DirectoryBaseServiceRequest<ChromeOsDevices>
+        public class ListRequest : CustomerRequest<ChromeOsDevices>
         {
-            public ListRequest(IClientService service, string customerId) : base(service, "GET", "customer/{customerId}/devices/chromeos", null)
+            public ListRequest(IClientService service, string customerId) : base(service, "GET", "customer/{customerId}/devices/chromeos", null, customerId)
             {
-                CustomerId = customerId;
             }
-
-            [RequestParameter("customerId", RequestParameterType.Path)]
-            public string CustomerId { get; private set; }
 
             [RequestParameter("maxResults", RequestParameterType.Query)]
             public int? MaxResults { get; set; }
@@ -120,46 +146,26 @@ namespace Google.Apis.Admin.Directory.directory_v1
             public string PageToken { get; set; }
         }
 
-        public class UpdateRequest : DirectoryBaseServiceRequest<ChromeOsDevice>
+        public class UpdateRequest : DeviceRequest<ChromeOsDevice>
         {
-            public UpdateRequest(IClientService service, ChromeOsDevice body, string customerId, string deviceId) : base(service, "PUT", "customer/{customerId}/devices/chromeos/{deviceId}", body)
+            public UpdateRequest(IClientService service, ChromeOsDevice body, string customerId, string deviceId) : base(service, "PUT", "", body, customerId, deviceId)
             {
-                CustomerId = customerId;
-                DeviceId = deviceId;
             }
-
-            [RequestParameter("customerId", RequestParameterType.Path)]
-            public string CustomerId { get; private set; }
-
-            [RequestParameter("deviceId", RequestParameterType.Path)]
-            public string DeviceId { get; private set; }
         }
 
-        public class ActionRequest : DirectoryBaseServiceRequest<string>
+        public class ActionRequest : DeviceRequest<string>
         {
-            public ActionRequest(IClientService service, ChromeOsDeviceAction body, string customerId, string resourceId) : base(service, "POST", "customer/{customerId}/devices/chromeos/{resourceId}/action", body)
+            public ActionRequest(IClientService service, ChromeOsDeviceAction body, string customerId, string resourceId) : base(service, "POST", "/action", body, customerId, resourceId)
             {
-                CustomerId = customerId;
-                ResourceId = resourceId;
             }
-
-            [RequestParameter("customerId", RequestParameterType.Path)]
-            public string CustomerId { get; private set; }
-
-            [RequestParameter("resourceId", RequestParameterType.Path)]
-            public string ResourceId { get; private set; }
         }
 
-        public class MoveDevicesToOuRequest : DirectoryBaseServiceRequest<string>
+        public class MoveDevicesToOuRequest : CustomerRequest<string>
         {
-            public MoveDevicesToOuRequest(IClientService service, ChromeOsMoveDevicesToOu body, string customerId, string orgUnitPath) : base(service, "POST", "customer/{customerId}/devices/chromeos/moveDevicesToOu", body)
+            public MoveDevicesToOuRequest(IClientService service, ChromeOsMoveDevicesToOu body, string customerId, string orgUnitPath) : base(service, "POST", "customer/{customerId}/devices/chromeos/moveDevicesToOu", body, customerId)
             {
-                CustomerId = customerId;
                 OrgUnitPath = orgUnitPath;
             }
-
-            [RequestParameter("customerId", RequestParameterType.Path)]
-            public string CustomerId { get; private set; }
 
             [RequestParameter("orgUnitPath", RequestParameterType.Query)]
             public string OrgUnitPath { get; private set; }
@@ -177,7 +183,7 @@ namespace Google.Apis.Admin.Directory.directory_v1
 
         public ListRequest List(string customerId) => new ListRequest(_service, customerId);
 
-        public class ListRequest : DirectoryBaseServiceRequest<OrgUnits>
+        public class ListRequest : CustomerRequest<OrgUnits>
         {
             public enum TypeEnum
             {
@@ -187,13 +193,9 @@ namespace Google.Apis.Admin.Directory.directory_v1
                 Children
             }
 
-            public ListRequest(IClientService service, string customerId) : base(service, "GET", "customer/{customerId}/orgunits", null)
+            public ListRequest(IClientService service, string customerId) : base(service, "GET", "customer/{customerId}/orgunits", null, customerId)
             {
-                CustomerId = customerId;
             }
-
-            [RequestParameter("customerId", RequestParameterType.Path)]
-            public string CustomerId { get; private set; }
 
             [RequestParameter("type", RequestParameterType.Query)]
             public TypeEnum? Type { get; set; }
@@ -263,15 +265,11 @@ namespace Google.Apis.Admin.Directory.directory_v1
 
         public GetRequest Get(string customerKey) => new GetRequest(_service, customerKey);
 
-        public class GetRequest : DirectoryBaseServiceRequest<Customer>
+        public class GetRequest : CustomerRequest<Customer>
         {
-            public GetRequest(IClientService service, string customerKey) : base(service, "GET", "customers/{customerKey}", null)
+            public GetRequest(IClientService service, string customerKey) : base(service, "GET", "customers/{customerId}", null, customerKey)
             {
-                CustomerKey = customerKey;
             }
-
-            [RequestParameter("customerKey", RequestParameterType.Path)]
-            public string CustomerKey { get; private set; }
         }
     }
 
@@ -286,15 +284,11 @@ namespace Google.Apis.Admin.Directory.directory_v1
 
         public ListRequest List(string customer) => new ListRequest(_service, customer);
 
-        public class ListRequest : DirectoryBaseServiceRequest<Domains2>
+        public class ListRequest : CustomerRequest<Domains2>
         {
-            public ListRequest(IClientService service, string customer) : base(service, "GET", "customer/{customer}/domains", null)
+            public ListRequest(IClientService service, string customer) : base(service, "GET", "customer/{customerId}/domains", null, customer)
             {
-                Customer = customer;
             }
-
-            [RequestParameter("customer", RequestParameterType.Path)]
-            public string Customer { get; private set; }
         }
     }
 
@@ -327,20 +321,12 @@ namespace Google.Apis.Admin.Directory.directory_v1
 
                 public IssueCommandRequest IssueCommand(DirectoryChromeosdevicesIssueCommandRequest body, string customerId, string deviceId) => new IssueCommandRequest(_service, body, customerId, deviceId);
 
-                public class IssueCommandRequest : DirectoryBaseServiceRequest<DirectoryChromeosdevicesIssueCommandResponse>
+                public class IssueCommandRequest : DeviceRequest<DirectoryChromeosdevicesIssueCommandResponse>
                 {
                     public IssueCommandRequest(IClientService service, DirectoryChromeosdevicesIssueCommandRequest body, string customerId, string deviceId)
-                        : base(service, "POST", "customer/{customerId}/devices/chromeos/{deviceId}:issueCommand", body)
+                        : base(service, "POST", ":issueCommand", body, customerId, deviceId)
                     {
-                        CustomerId = customerId;
-                        DeviceId = deviceId;
                     }
-
-                    [RequestParameter("customerId", RequestParameterType.Path)]
-                    public string CustomerId { get; private set; }
-
-                    [RequestParameter("deviceId", RequestParameterType.Path)]
-                    public string DeviceId { get; private set; }
                 }
             }
         }
