@@ -244,6 +244,12 @@ namespace Census.Tests
             Assert.Equal("", new Asset(_session, 1).ToDoActions);
             Assert.Contains("reboot", _session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetRecord(2).GetFieldValueS(Asset.DtsFields.ActivityLog));
 
+            SetValue(VNProject.ProjTemplate.Asset, 1, Asset.DtsFields.ToDoActions, "[\"reenable\", " + (int)Asset.Action.reboot + "]");
+            Controller<GSuiteController>(AppUrl).ExecutePendingActions();
+            Assert.Equal("ACTIVE", (string)Device("dev-1")["status"]);
+            Assert.Equal("REBOOT", (string)Device("dev-1")["commands"][0]["type"]);
+            Assert.Equal("", new Asset(_session, 1).ToDoActions);
+
             SetValue(VNProject.ProjTemplate.Asset, 1, Asset.DtsFields.ToDoActions, "explode");
             Controller<GSuiteController>(AppUrl).ExecutePendingActions();
             Assert.Equal("explode", new Asset(_session, 1).ToDoActions);
@@ -280,6 +286,11 @@ namespace Census.Tests
             Assert.Equal(new[] { "int", "int", "str", "int", "str" }, rows.Element("head").Elements("column").Select(c => (string)c.Attribute("sort")));
             Assert.Equal(new[] { "1", "1", "A-1", "2", "/Records/View/1?project=3" }, rows.Elements("row").First().Elements("cell").Select(c => c.Value));
             Assert.Equal(2, rows.Elements("row").Count());
+
+            DataListInfo listInfo = new DataListInfo();
+            listInfo.Layout.Columns.Add(new ListLayoutColumn { Title = "Tag & <Class>", FieldID = Asset.DtsFields.AssetTag.ID });
+            XElement head = XElement.Parse(new ListGrid(_session.Projects.Get(VNProject.ProjTemplate.Asset)).GetColumnsSchema(listInfo));
+            Assert.Equal("Tag & <Class>", head.Elements("column").Last().Value);
         }
     }
 }

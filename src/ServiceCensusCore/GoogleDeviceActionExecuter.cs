@@ -21,6 +21,7 @@ using Google.Apis.Auth.OAuth2.Web;
 using GSuiteAPI;
 using ServiceCensusCore.RequestResponseEntities;
 using RecordImporter;
+using Newtonsoft.Json;
 
 namespace ServiceCensusCore
 {
@@ -279,8 +280,9 @@ namespace ServiceCensusCore
         }
 
         /// <summary>
-        /// Accepts either a numeric Asset.Action value or its name, compared case-insensitively; an
-        /// unknown name throws inside Enum.Parse and is logged, returning false.
+        /// Accepts either a numeric Asset.Action value or its name, compared case-insensitively, or
+        /// a JSON array of them, which succeeds only when each of them runs; an unknown name throws
+        /// inside Enum.Parse and is logged, returning false.
         /// </summary>
         public bool Execute(string deviceID, ImportRule importRule, string actionNameOrID, FieldValueCollection fieldsToUpdateAfterExecute)
         {
@@ -289,6 +291,16 @@ namespace ServiceCensusCore
 
             try
             {
+                if (actionNameOrID.TrimStart().StartsWith("["))
+                {
+                    run = true;
+                    foreach (string actionInList in JsonConvert.DeserializeObject<string[]>(actionNameOrID))
+                    {
+                        run &= Execute(deviceID, importRule, actionInList, fieldsToUpdateAfterExecute);
+                    }
+                    return run;
+                }
+
                 // A non-numeric string is expected to give 0 here, which routes it to the name
                 // parser below.
                 int actionID = MqCenUtils.IfNullL(actionNameOrID);

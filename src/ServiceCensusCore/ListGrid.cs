@@ -142,7 +142,7 @@ namespace ServiceCensusCore
 
                 foreach (ListLayoutColumn col in listInfo.Layout.Columns)
                 {
-                    xmlStr.AppendFormat("<column id='{4}' width='{2}' type='ro' align='{1}' sort='{3}'>{0}</column> ", col.Title, 
+                    xmlStr.AppendFormat("<column id='{4}' width='{2}' type='ro' align='{1}' sort='{3}'>{0}</column> ", VNString.EncodeXMLValueForDataGrid(col.Title), 
                                             col.Align, col.Width, GetColumnSort(col), col.FieldID);
                 }
 
