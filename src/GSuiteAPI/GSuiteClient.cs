@@ -554,7 +554,7 @@ namespace GSuiteAPI
                         importRule.Organization = org;
                     }
 
-                    MqEventLog.LogInformation("Using organization:" + importRule.Organization.ID + " for Google tenant " + importRule.TenantID);
+                    MqEventLog.LogInformation("Using organization:" + importRule.Organization?.ID + " for Google tenant " + importRule.TenantID);
                 }
 
             }
@@ -633,7 +633,7 @@ namespace GSuiteAPI
                 
                 org.Email = c.CustomerDomain;
                 org.ExternalID = customerID;
-                org.Name = c.PostalAddress.OrganizationName;
+                org.Name = c.PostalAddress?.OrganizationName;
                 
                 if (string.IsNullOrEmpty(org.Name))
                 {
@@ -642,7 +642,7 @@ namespace GSuiteAPI
 
                 //seems that the GG api and the BRAVOVIO one have a different country code. 
                 //So I need to convert the GG code to the BRAVOVIO order.
-                string countryName = VNLocationCollection.GetCountryName(c.PostalAddress.CountryCode);
+                string countryName = VNLocationCollection.GetCountryName(c.PostalAddress?.CountryCode);
 
                 //Find a country that matches the name and use that for the organization.
                 if (!string.IsNullOrEmpty(countryName))
