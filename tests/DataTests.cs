@@ -33,7 +33,7 @@ namespace Census.Tests
             values.Add(Asset.DtsFields.ToDoActions, toDo);
             values.Add(Asset.DtsFields.IntegrationSource, integration);
             values.Add(Asset.DtsFields.Location, "Chelsea Office");
-            return session.Projects.Get(VNProject.ProjTemplate.Asset).Records.Add(values);
+            return session.Projects.Get(VNProject.ProjTemplate.Assets).Records.Add(values);
         }
 
         [Fact]
@@ -60,7 +60,7 @@ namespace Census.Tests
             clear.Add(Asset.DtsFields.ToDoActions, "reenable");
             clear.Add(Asset.DtsFields.ToDoActions, "<mqnull>");
             assets.Records.GetRecord(pending).Update(clear, false);
-            Assert.Empty(new MqCensusSessionCore(DataFile).Projects.Get(VNProject.ProjTemplate.Asset).Records.GetIDs(condition));
+            Assert.Empty(new MqCensusSessionCore(DataFile).Projects.Get(VNProject.ProjTemplate.Assets).Records.GetIDs(condition));
         }
 
         [Fact]

@@ -194,7 +194,7 @@ namespace Census.Tests
             await SyncUsersAndDevices();
             await Controller<GSuiteController>(AppUrl).SyncDevices(_rule);
 
-            VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+            VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Assets);
             Assert.True(assets.Fields.GetField(Asset.DtsFields.Organizational_Unit).ChoiceValues.ValueExists("/Staff/Lost"));
             Assert.Equal(new[] { 1, 2 }, assets.Records.GetIDs(new SQLStatementBuilder()));
             Asset asset = new Asset(_session, 1);
@@ -207,16 +207,16 @@ namespace Census.Tests
         public async Task AssetEditsArePushedToTheDevice()
         {
             await SyncUsersAndDevices();
-            SetValue(VNProject.ProjTemplate.Asset, 2, Asset.DtsFields.Notes, "screen cracked");
-            SetValue(VNProject.ProjTemplate.Asset, 2, Asset.DtsFields.Location, 1);
-            SetValue(VNProject.ProjTemplate.Asset, 2, Asset.DtsFields.AllocatedToPerson, _session.UserAccounts.Get(new Asset(_session, 1).AllocatedToPerson).ID);
+            SetValue(VNProject.ProjTemplate.Assets, 2, Asset.DtsFields.Notes, "screen cracked");
+            SetValue(VNProject.ProjTemplate.Assets, 2, Asset.DtsFields.Location, 1);
+            SetValue(VNProject.ProjTemplate.Assets, 2, Asset.DtsFields.AllocatedToPerson, _session.UserAccounts.Get(new Asset(_session, 1).AllocatedToPerson).ID);
             Assert.True(Response(await Controller<GSuiteController>(AppUrl).UpdateDevicesInGoogle(_rule)).Result);
 
             Assert.Equal("screen cracked", (string)Device("dev-2")["notes"]);
             Assert.Equal("Main Office", (string)Device("dev-2")["annotatedLocation"]);
             Assert.Equal("user0@school.example", (string)Device("dev-2")["annotatedUser"]);
 
-            SetValue(VNProject.ProjTemplate.Asset, 1, Asset.DtsFields.AssetTag, "A-1b");
+            SetValue(VNProject.ProjTemplate.Assets, 1, Asset.DtsFields.AssetTag, "A-1b");
             Assert.True(Response(await Controller<GSuiteController>(AppUrl).UpdateDevice(1)).Result);
             Assert.Equal("A-1b", (string)Device("dev-1")["annotatedAssetId"]);
         }
@@ -235,22 +235,22 @@ namespace Census.Tests
         public async Task PendingActionsRunByNameOrNumberAndAreCleared()
         {
             await SyncUsersAndDevices();
-            SetValue(VNProject.ProjTemplate.Asset, 1, Asset.DtsFields.ToDoActions, "Disable");
-            SetValue(VNProject.ProjTemplate.Asset, 2, Asset.DtsFields.ToDoActions, ((int)Asset.Action.reboot).ToString());
+            SetValue(VNProject.ProjTemplate.Assets, 1, Asset.DtsFields.ToDoActions, "Disable");
+            SetValue(VNProject.ProjTemplate.Assets, 2, Asset.DtsFields.ToDoActions, ((int)Asset.Action.reboot).ToString());
 
             Assert.True(Response(Controller<GSuiteController>(AppUrl).ExecutePendingActions()).Result);
             Assert.Equal("DISABLED", (string)Device("dev-1")["status"]);
             Assert.Equal("REBOOT", (string)Device("dev-2")["commands"][0]["type"]);
             Assert.Equal("", new Asset(_session, 1).ToDoActions);
-            Assert.Contains("reboot", _session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetRecord(2).GetFieldValueS(Asset.DtsFields.ActivityLog));
+            Assert.Contains("reboot", _session.Projects.Get(VNProject.ProjTemplate.Assets).Records.GetRecord(2).GetFieldValueS(Asset.DtsFields.ActivityLog));
 
-            SetValue(VNProject.ProjTemplate.Asset, 1, Asset.DtsFields.ToDoActions, "[\"reenable\", " + (int)Asset.Action.reboot + "]");
+            SetValue(VNProject.ProjTemplate.Assets, 1, Asset.DtsFields.ToDoActions, "[\"reenable\", " + (int)Asset.Action.reboot + "]");
             Controller<GSuiteController>(AppUrl).ExecutePendingActions();
             Assert.Equal("ACTIVE", (string)Device("dev-1")["status"]);
             Assert.Equal("REBOOT", (string)Device("dev-1")["commands"][0]["type"]);
             Assert.Equal("", new Asset(_session, 1).ToDoActions);
 
-            SetValue(VNProject.ProjTemplate.Asset, 1, Asset.DtsFields.ToDoActions, "explode");
+            SetValue(VNProject.ProjTemplate.Assets, 1, Asset.DtsFields.ToDoActions, "explode");
             Controller<GSuiteController>(AppUrl).ExecutePendingActions();
             Assert.Equal("explode", new Asset(_session, 1).ToDoActions);
         }
@@ -280,7 +280,7 @@ namespace Census.Tests
         public async Task TheAssetGridHasRowsCellsSortTypesAndRecordURLs()
         {
             await SyncUsersAndDevices();
-            string xml = ((ContentResult)Controller<ListController>("http://localhost/List/Grid").Grid(VNProject.ProjTemplate.Asset, "Asset Tag,AllocatedToPerson", true)).Content;
+            string xml = ((ContentResult)Controller<ListController>("http://localhost/List/Grid").Grid(VNProject.ProjTemplate.Assets, "Asset Tag,AllocatedToPerson", true)).Content;
             XElement rows = XElement.Parse(xml);
 
             Assert.Equal(new[] { "int", "int", "str", "int", "str" }, rows.Element("head").Elements("column").Select(c => (string)c.Attribute("sort")));
@@ -289,7 +289,7 @@ namespace Census.Tests
 
             DataListInfo listInfo = new DataListInfo();
             listInfo.Layout.Columns.Add(new ListLayoutColumn { Title = "Tag & <Class>", FieldID = Asset.DtsFields.AssetTag.ID });
-            XElement head = XElement.Parse(new ListGrid(_session.Projects.Get(VNProject.ProjTemplate.Asset)).GetColumnsSchema(listInfo));
+            XElement head = XElement.Parse(new ListGrid(_session.Projects.Get(VNProject.ProjTemplate.Assets)).GetColumnsSchema(listInfo));
             Assert.Equal("Tag & <Class>", head.Elements("column").Last().Value);
         }
     }

@@ -336,7 +336,7 @@ namespace GSuiteAPI
                     RecordImporter.GoogleAssetImporter gAssetImporter 
                                         = new RecordImporter.GoogleAssetImporter(GoogleSessionDispatcher.Get(importRule.ID), _session, importRule);
 
-                    VNProject assetProject = _session.OpenProject(VNProject.ProjTemplate.Asset);
+                    VNProject assetProject = _session.OpenProject(VNProject.ProjTemplate.Assets);
                     gAssetImporter.Import();
                 }
             }
@@ -477,7 +477,7 @@ namespace GSuiteAPI
                     IList<OrgUnit> organizationUnits = request.Execute().OrganizationUnits;
 
 
-                    Field field = _session.Projects.Get(VNProject.ProjTemplate.Asset).Fields.GetField(Asset.DtsFields.Organizational_Unit);
+                    Field field = _session.Projects.Get(VNProject.ProjTemplate.Assets).Fields.GetField(Asset.DtsFields.Organizational_Unit);
                     ChoiceTable ct = field.ChoiceValues;
 
                     foreach(OrgUnit unit in organizationUnits)
@@ -808,7 +808,7 @@ namespace GSuiteAPI
 
             try
             {
-                VNProject assetsProject = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+                VNProject assetsProject = _session.Projects.Get(VNProject.ProjTemplate.Assets);
                 DtsRecord assetRecord = assetsProject.Records.GetRecord(asset.ID);
                 
                 if (assetRecord != null)
@@ -859,7 +859,7 @@ namespace GSuiteAPI
             settings.AnnotatedAssetId = asset.AssetTag;
             settings.Notes = asset.Notes;
 
-            VNProject assetProject = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+            VNProject assetProject = _session.Projects.Get(VNProject.ProjTemplate.Assets);
             
             if (asset.Location != MqCenCore.Appraiser.NO_MATCH_ID)
             {
@@ -915,7 +915,7 @@ namespace GSuiteAPI
             bool finalResult = false;
             try
             {
-               VNProject proj = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+               VNProject proj = _session.Projects.Get(VNProject.ProjTemplate.Assets);
 
                 int[] integrationIDs = GetIntegrationIDs(_session);
 

@@ -52,7 +52,7 @@ namespace MqCenCore
 
         public Asset(MqCensusSessionCore session, int id)
         {
-            DtsRecAsset = session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetRecord(id);
+            DtsRecAsset = session.Projects.Get(VNProject.ProjTemplate.Assets).Records.GetRecord(id);
             ID = id;
             ExternalID = DtsRecAsset.GetFieldValueS(DtsFields.ExternalID);
             ToDoActions = DtsRecAsset.GetFieldValueS(DtsFields.ToDoActions);

@@ -54,7 +54,7 @@ namespace MqCenCore
                                    : typeof(Asset.DtsFields);
                     new DtsFieldsMgr(this, project).AddFields(FieldDefinition.All(dtsFields));
 
-                    if (template == VNProject.ProjTemplate.Asset)
+                    if (template == VNProject.ProjTemplate.Assets)
                     {
                         SQLStatementBuilder googleAssets = new SQLStatementBuilder();
                         googleAssets.AddCondition_IsNotNull(Asset.DtsFields.IntegrationSource);
@@ -155,7 +155,7 @@ namespace MqCenCore
 
         public VNLocation GetByShortName(string name)
         {
-            int id = _session.Projects.Get(VNProject.ProjTemplate.Asset).Fields.GetField(Asset.DtsFields.Location).ChoiceValues.GetID(name);
+            int id = _session.Projects.Get(VNProject.ProjTemplate.Assets).Fields.GetField(Asset.DtsFields.Location).ChoiceValues.GetID(name);
             return id == 0 ? null : new VNLocation { ID = id, ShortName = name };
         }
 

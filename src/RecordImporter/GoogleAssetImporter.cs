@@ -31,7 +31,7 @@ namespace RecordImporter
         /// </summary>
         public void Import()
         {
-            VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+            VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Assets);
             int maxItems = _importRule.DtsRecord.GetFieldValueL(ConfigurationItem.DtsFields.MaximumItems);
             string pageToken = null;
 
@@ -86,7 +86,7 @@ namespace RecordImporter
             SQLStatementBuilder condition = new SQLStatementBuilder();
             condition.AddEqualCondition(Asset.DtsFields.IntegrationSource, _importRule.ID);
 
-            foreach (int id in _session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetIDs(condition))
+            foreach (int id in _session.Projects.Get(VNProject.ProjTemplate.Assets).Records.GetIDs(condition))
             {
                 executer.UpdateDevice(new Asset(_session, id));
             }

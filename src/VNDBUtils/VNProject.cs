@@ -15,8 +15,7 @@ namespace VNDBUtils
         {
             ConfigurationItems = 1,
             Users = 2,
-            Asset = 3,
-            Assets = Asset
+            Assets = 3
         }
 
         public const string ID_FIELD_NAME = "ID";
