@@ -76,7 +76,7 @@ namespace ServiceCensusCore
                         DirectoryService directoryService =
                             new DirectoryService(new BaseClientService.Initializer()
                             {
-                                HttpClientInitializer = (IConfigurableHttpClientInitializer)gAuthResult.Credential,
+                                HttpClientInitializer = gAuthResult.Credential,
                                 ApplicationName = ApplicationName
                             });
 
@@ -159,12 +159,11 @@ namespace ServiceCensusCore
                 Result = false,
                 Redirect = "/connect/GSuite/NotEnabled.htm"
             };
-            int gdId = asset.DtsRecAsset.GetFieldValueL(Asset.DtsFields.IntegrationSource);
+            int integrationId = asset.DtsRecAsset.GetFieldValueL(Asset.DtsFields.IntegrationSource);
 
-            if (!Exists(gdId))
+            if (!Exists(integrationId))
             {
-                StandardResponse openResponse = await OpenSession(importRule, controller, gClient);
-                result = openResponse;
+                result = await OpenSession(importRule, controller, gClient);
             }
             else
             {
