@@ -336,7 +336,7 @@ namespace GSuiteAPI
                     RecordImporter.GoogleAssetImporter gAssetImporter 
                                         = new RecordImporter.GoogleAssetImporter(GoogleSessionDispatcher.Get(importRule.ID), _session, importRule);
 
-                    VNProject assetProject = _session.OpenProject(VNProject.ProjTemplate.Assets);
+                    _session.OpenProject(VNProject.ProjTemplate.Assets);
                     gAssetImporter.Import();
                 }
             }
@@ -401,12 +401,12 @@ namespace GSuiteAPI
                     Audience = new List<string>(){ GlobalVariables.Get(GSuiteClient.GLOBAL_GOOGLE_CLIENTID) }
                 };
 
-                var t = GoogleJsonWebSignature.ValidateAsync(token, settings);
+                var validation = GoogleJsonWebSignature.ValidateAsync(token, settings);
                 
-                if (t.Wait(10000))
+                if (validation.Wait(10000))
                 {
-                    MqEventLog.LogInformation("token validated with result:" + t.Result);
-                    payload = t.Result;
+                    MqEventLog.LogInformation("token validated with result:" + validation.Result);
+                    payload = validation.Result;
                     isValid = true;
                 }
                 else
@@ -728,7 +728,7 @@ namespace GSuiteAPI
 
                 if (dataStore == null)
                 {
-                    //Buttwe things don't work without this
+                    //But things don't work without this
                     dataStore = new GSuiteDataStore(integrationRecID);
                 }
 
@@ -753,7 +753,7 @@ namespace GSuiteAPI
         private string GetFileName(int startRange, int EndRange)
         {
             Random rand = new Random();
-            return "ChromeOSDevices.xml" + "_" + startRange + "-" + EndRange + "_" + rand.Next(100000, 999999) + ".xml";
+            return CHROMEBOOK_IMPORT_FILE + "_" + startRange + "-" + EndRange + "_" + rand.Next(100000, 999999) + ".xml";
         }
 
         private Users GetUsersRequest(string pageToken, ImportRule importRule)
@@ -920,14 +920,14 @@ namespace GSuiteAPI
                 int[] integrationIDs = GetIntegrationIDs(_session);
 
                 //Make sure there's a query for pending commands, then execute them
-                foreach (int res in integrationIDs)
+                foreach (int integrationID in integrationIDs)
                 {
-                    ImportRule importRule = ImportRuleCollection.Get(res, _session);
+                    ImportRule importRule = ImportRuleCollection.Get(integrationID, _session);
 
                     if (importRule != null)
                     {
-                        ServiceCensusCore.GoogleDeviceActionExecuter dispatcher = new ServiceCensusCore.GoogleDeviceActionExecuter(this, _session);
-                        finalResult = dispatcher.ExecutePendingActions(controller, importRule, proj).Result.Result;
+                        ServiceCensusCore.GoogleDeviceActionExecuter executer = new ServiceCensusCore.GoogleDeviceActionExecuter(this, _session);
+                        finalResult = executer.ExecutePendingActions(controller, importRule, proj).Result.Result;
                     }
                 }
 
@@ -943,7 +943,7 @@ namespace GSuiteAPI
         {
             VNProject projConfig = session.Projects.Get(VNProject.ProjTemplate.ConfigurationItems);
             VNDBUtils.SQLStatementBuilder sqlBuilder = new VNDBUtils.SQLStatementBuilder();
-            sqlBuilder.AddEqualCondition(ConfigurationItem.DtsFields.Type, 1);
+            sqlBuilder.AddEqualCondition(ConfigurationItem.DtsFields.Type, (int)ImportRule.ImportEntityType.Tenant);
             sqlBuilder.AddEqualCondition(ConfigurationItem.DtsFields.SourceType, (int)ImportRule.SourceSystemType.GSuite);
             return projConfig.Records.GetIDs(sqlBuilder);
 
