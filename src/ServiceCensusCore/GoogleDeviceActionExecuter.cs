@@ -96,7 +96,7 @@ namespace ServiceCensusCore
                 // asset stays in it for the next ones.
                 FieldValueCollection fldsToSave = assetsProj.FieldValuesToSave();
                 // Reset ToDoActions, so that actions are not run infinitely
-                fldsToSave.Add(Asset.DtsFields.ToDoActions, "<mqnull>");
+                fldsToSave.Add(Asset.DtsFields.ToDoActions, VNProject.NULL_VALUE);
 
                 // Per rule there can be multiple pending actions.                               
                 List<AssetBase> assets = GetAssetsWithPendingAction(assetsProj, importRule.ID);

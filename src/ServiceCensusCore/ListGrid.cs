@@ -66,7 +66,7 @@ namespace ServiceCensusCore
                 xmlStr.AppendLine(columnsSchema);
             }
 
-            int len;
+            int colIndex;
             int firstAssetTypeID;
             try
             {
@@ -79,7 +79,7 @@ namespace ServiceCensusCore
 
                     xmlStr.AppendFormat("<row id='{0}'>\n", recID);
 
-                    len = 0;
+                    colIndex = 0;
 
                     // 1) Add first column with the ID hidden.
                     xmlStr.AppendFormat("<cell>{0}</cell>\n", recID);
@@ -90,11 +90,11 @@ namespace ServiceCensusCore
                         xmlStr.AppendFormat("<cell>{0}</cell>\n", VNString.EncodeXMLValueForDataGrid(VNDataRow.Get(row, col.ColumnName)));
 
                         // Get the asset type of the first row
-                        if (firstAssetTypeID == 0 && _project.TemplateID == VNProject.ProjTemplate.Assets && listInfo.Layout.Columns[len].FieldID == Asset.DtsFields.Asset_Class_ID.ID)
+                        if (firstAssetTypeID == 0 && _project.TemplateID == VNProject.ProjTemplate.Assets && listInfo.Layout.Columns[colIndex].FieldID == Asset.DtsFields.Asset_Class_ID.ID)
                         {
                             firstAssetTypeID = VNDataRow.GetL(row, col.ColumnName);
                         }
-                        len++;
+                        colIndex++;
                     }
 
                     // 3) Add an extra column if specified to have a url over the whole row.
