@@ -336,7 +336,6 @@ namespace GSuiteAPI
                     RecordImporter.GoogleAssetImporter gAssetImporter 
                                         = new RecordImporter.GoogleAssetImporter(GoogleSessionDispatcher.Get(importRule.ID), _session, importRule);
 
-                    _session.OpenProject(VNProject.ProjTemplate.Assets);
                     gAssetImporter.Import();
                 }
             }
